@@ -204,17 +204,20 @@ namespace BraleVo {
                 coordinates = "." + (int)location.X + "." + (int)location.Y + "." + (int)location.Z;
             }
 
-            string destinationPath = picturePath + "BraleVo\\";
+            string destinationPath = capturePath;
             // The system subfolder is created first, and then the path gets a trailing separator
             // so the filename can be appended.
             if (createDir == true) {
-                destinationPath = picturePath + "BraleVo\\" + system;
+                destinationPath = capturePath + system;
                 Directory.CreateDirectory(destinationPath);
-                destinationPath = picturePath + "BraleVo\\" + system + "\\";
+                destinationPath = capturePath + system + "\\";
             }
 
             string PWsize = ".000";
             string destinationFilename = system + "." + body + PWsize + coordinates + ".bmp";
+            if (renameFiles == false) {
+                destinationFilename = imageFilename;
+            }
             // An IOException leaves the source image where it was and the entry is not retried.
             try {
                 string sourceFile = picturePath + imageFilename;
@@ -245,7 +248,7 @@ namespace BraleVo {
 
         /// <summary>
         /// Watches the journal folder and its subfolders. The watcher keeps the path it is given
-        /// here.
+        /// here; choosing another journal folder replaces it with a watcher on that folder.
         /// </summary>
         public void JournalFolderListener(string path) {
             journalFolderWatcher = new FileSystemWatcher(path);
@@ -272,8 +275,10 @@ namespace BraleVo {
             System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog();
             dialog.SelectedPath = journalPath;
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
-                journalPath = dialog.SelectedPath;
+                journalPath = dialog.SelectedPath + "\\";
                 journalFolderPath.Text = journalPath;
+                journalFolderWatcher.Dispose();
+                JournalFolderListener(journalPath);
             }
         }
 
@@ -281,7 +286,7 @@ namespace BraleVo {
             System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog();
             dialog.SelectedPath = picturePath;
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
-                picturePath = dialog.SelectedPath;
+                picturePath = dialog.SelectedPath + "\\";
                 pictureFolderPath.Text = picturePath;
             }
         }
@@ -290,7 +295,7 @@ namespace BraleVo {
             System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog();
             dialog.SelectedPath = capturePath;
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
-                capturePath = dialog.SelectedPath;
+                capturePath = dialog.SelectedPath + "\\";
                 captureFolderPath.Text = capturePath;
             }
         }
