@@ -215,8 +215,13 @@ namespace BraleVo {
 
             string PWsize = ".000";
             string destinationFilename = system + "." + body + PWsize + coordinates + ".bmp";
+            // The clash loop numbers the name between these two parts.
+            string clashStart = system + "." + body;
+            string clashEnd = coordinates + ".bmp";
             if (renameFiles == false) {
                 destinationFilename = imageFilename;
+                clashStart = System.IO.Path.GetFileNameWithoutExtension(imageFilename);
+                clashEnd = System.IO.Path.GetExtension(imageFilename);
             }
             // An IOException leaves the source image where it was and the entry is not retried.
             try {
@@ -225,17 +230,17 @@ namespace BraleVo {
                 // Check to prevent destination clobbering
                 int i = 0;
                 // The suffix is padded to three digits: i = 0..9 gives ".00i", i = 10..99 gives
-                // ".0i", and i >= 100 gives ".i". At i = 0 the name equals the first candidate
-                // ".000", so the first fresh name comes from i = 1, ".001".
+                // ".0i", and i >= 100 gives ".i". With renaming on, at i = 0 the name equals the
+                // first candidate ".000", so the first fresh name comes from i = 1, ".001".
                 while (File.Exists(destFile)) {
                     if (i >= 100) {
-                        destinationFilename = system + "." + body + "." + i + coordinates + ".bmp";
+                        destinationFilename = clashStart + "." + i + clashEnd;
                     }
                     if (i < 100) {
-                        destinationFilename = system + "." + body + ".0" + i + coordinates + ".bmp";
+                        destinationFilename = clashStart + ".0" + i + clashEnd;
                     }
                     if (i < 10) {
-                        destinationFilename = system + "." + body + ".00" + i + coordinates + ".bmp";
+                        destinationFilename = clashStart + ".00" + i + clashEnd;
                     }
                     destFile = destinationPath + destinationFilename;
                     i++;
