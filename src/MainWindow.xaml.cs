@@ -111,7 +111,7 @@ namespace BraleVo {
             string latestJournalPath = GetLatestJournal();
             // Watcher events arrive off the UI thread. Reading and decoding run through the
             // dispatcher, so entries are handled one batch at a time on the UI thread.
-            journaStatusIndicator.Dispatcher.Invoke(DispatcherPriority.Normal,
+            journalStatusIndicator.Dispatcher.Invoke(DispatcherPriority.Normal,
                 new Action(() => {
                     // Check to insure a new file is not in the folder
                     string newLatestJournalPath = GetLatestJournal();
