@@ -180,10 +180,10 @@ namespace BraleVo {
         private void FetchLocation(int entryID) {
             // StarPos holds X, Y, Z in that order. The location stays at the latest FSDJump or
             // Location entry and is (0, 0, 0) until one is read.
-            Newtonsoft.Json.Linq.JArray column = journal[entryID].Property("StarPos").Value as Newtonsoft.Json.Linq.JArray;
-            location.X = Convert.ToDouble(column[0]);
-            location.Y = Convert.ToDouble(column[1]);
-            location.Z = Convert.ToDouble(column[2]);
+            Newtonsoft.Json.Linq.JArray starPos = journal[entryID].Property("StarPos").Value as Newtonsoft.Json.Linq.JArray;
+            location.X = Convert.ToDouble(starPos[0]);
+            location.Y = Convert.ToDouble(starPos[1]);
+            location.Z = Convert.ToDouble(starPos[2]);
         }
 
         private void ProcScreenshot(int entryID) {
@@ -213,8 +213,8 @@ namespace BraleVo {
                 destinationPath = capturePath + system + "\\";
             }
 
-            string PWsize = ".000";
-            string destinationFilename = system + "." + body + PWsize + coordinates + ".bmp";
+            string firstSuffix = ".000";
+            string destinationFilename = system + "." + body + firstSuffix + coordinates + ".bmp";
             // The clash loop numbers the name between these two parts.
             string clashStart = system + "." + body;
             string clashEnd = coordinates + ".bmp";
