@@ -268,7 +268,6 @@ namespace BraleVo {
         private void Journal_Changed(object sender, FileSystemEventArgs e) {
             long newTime = DateTime.Now.Ticks;
             long diffTime = (newTime - lastTime);
-            string diffTimeString = diffTime.ToString();
 
             // Only react to status updates arriving after the startup time window
             if ((diffTime > 750000) && (e.Name.Contains("Status"))) {
